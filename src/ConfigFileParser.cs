@@ -1026,8 +1026,8 @@ namespace RalraNor
 
                         ReadLong(arrPair, "ProxyPort", 1, 65535, ref uiProxyPort);
 
-                        // Reset to 0 for each line before it is assigned to proxyType.
-                        uint iTempValue=0;
+                        // Starts from the current proxyType, so only the ProxyType line changes it.
+                        uint iTempValue=(uint)proxyType;
                         ReadLong(arrPair, "ProxyType", 0, 3, ref iTempValue);
                         proxyType = (ProxyType)iTempValue;
 
@@ -1200,7 +1200,7 @@ namespace RalraNor
             if (!String.IsNullOrEmpty(instPath))
             {
                 res = new List<string>(from files in Directory.GetFiles(instPath + "Service\\modules", "*.dll").ToList()
-                                       select files.Substring(files.LastIndexOf("\\") + 1));
+                                       select Path.GetFileName(files));
             }
 
             return res;
