@@ -606,6 +606,7 @@ namespace RalraNor
                 else
                     if (reg.GetValue(strRegistryKeyName) != null)
                         reg.DeleteValue(strRegistryKeyName);
+                reg.Close();
             }
         }
 
@@ -624,9 +625,8 @@ namespace RalraNor
             try
             {
                 var path = rootNode == Registry.CurrentUser ? AutoRunRegPathUser : AutoRunRegPathCommon;
-                var reg = rootNode.OpenSubKey(path, true);
-
-                return (reg != null && reg.GetValue(strRegistryKeyName) != null);
+                using (var reg = rootNode.OpenSubKey(path, true))
+                    return (reg != null && reg.GetValue(strRegistryKeyName) != null);
             }
             catch (System.Security.SecurityException)
             {
