@@ -22,7 +22,7 @@ namespace RalraNor
         private static uint uiIgnoreUnknownRevocationStatus = 0;
         private static uint uiForceCRLDownload = 0;
         private static uint uiUseOnlyCustomCDPs = 0;
-        private static uint uiCheckOSCP = 0;
+        private static uint uiCheckOCSP = 0;
         private static uint uiUnloadPFXAfterUsage = 1;
         private static uint uiAllowServicePrivateKeyAccess = 0;
 
@@ -79,7 +79,7 @@ namespace RalraNor
             uiIgnoreUnknownRevocationStatus = 0;
             uiForceCRLDownload = 0;
             uiUseOnlyCustomCDPs = 0;
-            uiCheckOSCP = 0;
+            uiCheckOCSP = 0;
             uiAllowServicePrivateKeyAccess = 0;
             strLogFileName = "BrirariaCryptoSvc.log";
             strOCSPFileName = "";
@@ -217,9 +217,9 @@ namespace RalraNor
             uiUseOnlyCustomCDPs = 0;
         }
 
-        public void AssignUnloadPFXAfterUsage(bool UnloadPXFAfterUsage)
+        public void AssignUnloadPFXAfterUsage(bool UnloadPFXAfterUsage)
         {
-            if (UnloadPXFAfterUsage)
+            if (UnloadPFXAfterUsage)
             {
                 uiUnloadPFXAfterUsage = 1;
                 return;
@@ -242,11 +242,11 @@ namespace RalraNor
         {
             if (CheckOCSP)
             {
-                uiCheckOSCP = 1;
+                uiCheckOCSP = 1;
                 return;
             }
 
-            uiCheckOSCP = 0;
+            uiCheckOCSP = 0;
         }
 
         public void AssignEnableHttp(bool enable)
@@ -364,7 +364,7 @@ namespace RalraNor
 
         public bool GetCheckOCSP()
         {
-            return uiCheckOSCP != 0;
+            return uiCheckOCSP != 0;
         }
 
         public bool GetUnloadPFXAfterUsage()
@@ -678,7 +678,7 @@ namespace RalraNor
                 sw.WriteLine("ForceCRLDownload=" + Convert.ToString(uiForceCRLDownload));
                 sw.WriteLine("UseOnlyCustomCDPs=" + Convert.ToString(uiUseOnlyCustomCDPs));
                 sw.WriteLine("AllowServicePrivateKeyAccess=" + Convert.ToString(uiAllowServicePrivateKeyAccess));
-                sw.WriteLine("CheckOCSP=" + Convert.ToString(uiCheckOSCP));
+                sw.WriteLine("CheckOCSP=" + Convert.ToString(uiCheckOCSP));
                 sw.WriteLine("OCSPFileName=" + strOCSPFileName);
                 sw.WriteLine("GeneralTimeout=" + Convert.ToString(uiGeneralTimeout));
                 sw.WriteLine("CRLTimeout=" + Convert.ToString(uiCRLTimeout));
@@ -1012,7 +1012,7 @@ namespace RalraNor
 
                         ReadString(arrPair, "PipeName", ref strPipeName);
 
-                        ReadBool(arrPair, "CheckOCSP", ref uiCheckOSCP);
+                        ReadBool(arrPair, "CheckOCSP", ref uiCheckOCSP);
 
                         ReadString(arrPair, "OCSPFileName", ref strOCSPFileName);
 
