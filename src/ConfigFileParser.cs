@@ -62,7 +62,7 @@ namespace RalraNor
         /// Not stored in the INI. It comes from the Run registry key (ReadLoadAtStartup) and is
         /// written back there (SetLoadAtStartup).
         /// </summary>
-        private static bool uiLoadAtStartup = false;
+        private static bool bLoadAtStartup = false;
 
         public List<String> strExtensionsList = new List<string>(0);
         public List<String> strCustomCDPList = new List<string>(0);
@@ -334,12 +334,12 @@ namespace RalraNor
 
         public void AssignLoadAtStartup(bool loadAtStartUp)
         {
-            uiLoadAtStartup = loadAtStartUp;
+            bLoadAtStartup = loadAtStartUp;
         }
 
         public bool GetLoadAtStartup()
         {
-            return uiLoadAtStartup;
+            return bLoadAtStartup;
         }
 
         public bool GetIgnoreUnknownRevocationStatus()
@@ -562,7 +562,7 @@ namespace RalraNor
 
             // The registry is updated before the file is written, so a failed file write still
             // leaves the autostart change in place.
-            SetLoadAtStartup(Registry.LocalMachine, uiLoadAtStartup);
+            SetLoadAtStartup(Registry.LocalMachine, bLoadAtStartup);
 
             return WriteConfigFile(strFileName);
         }
@@ -580,7 +580,7 @@ namespace RalraNor
                 Directory.CreateDirectory(strDirectory);
             }
 
-            SetLoadAtStartup(Registry.CurrentUser, uiLoadAtStartup);
+            SetLoadAtStartup(Registry.CurrentUser, bLoadAtStartup);
 
             return WriteConfigFile(strFileName);
         }
@@ -719,9 +719,9 @@ namespace RalraNor
                 // In list sections, each line is written as one entry, with no key.
                 sw.WriteLine("[mod_spki Update Crl Enabled Profiles]");
                 sw.WriteLine("");
-                foreach (String strExt in strMod_Spki_UpdateCrlProfileList)
+                foreach (String strProfile in strMod_Spki_UpdateCrlProfileList)
                 {
-                    sw.WriteLine(strExt);
+                    sw.WriteLine(strProfile);
                 }
 
                 sw.WriteLine("");
@@ -781,7 +781,7 @@ namespace RalraNor
                 return WriteConfigFile(strFileName);
             }
 
-            uiLoadAtStartup = ReadLoadAtStartup(Registry.CurrentUser);
+            bLoadAtStartup = ReadLoadAtStartup(Registry.CurrentUser);
 
             return ParseConfigFile(strFileName, true);
         }
@@ -801,7 +801,7 @@ namespace RalraNor
                 return WriteConfigFile(strFileName);
             }
 
-            uiLoadAtStartup = ReadLoadAtStartup(Registry.LocalMachine);
+            bLoadAtStartup = ReadLoadAtStartup(Registry.LocalMachine);
 
             return ParseConfigFile(strFileName, false);
         }
@@ -1027,9 +1027,9 @@ namespace RalraNor
                         ReadLong(arrPair, "ProxyPort", 1, 65535, ref uiProxyPort);
 
                         // Starts from the current proxyType, so only the ProxyType line changes it.
-                        uint iTempValue=(uint)proxyType;
-                        ReadLong(arrPair, "ProxyType", 0, 3, ref iTempValue);
-                        proxyType = (ProxyType)iTempValue;
+                        uint uiProxyType=(uint)proxyType;
+                        ReadLong(arrPair, "ProxyType", 0, 3, ref uiProxyType);
+                        proxyType = (ProxyType)uiProxyType;
 
                         ReadLong(arrPair, "OCSPTimeout", 0, int.MaxValue, ref uiOCSPTimeout);
 
