@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
@@ -394,22 +393,22 @@ namespace RalraNor
 
         public decimal GetGeneralTimeout()
         {
-            return (decimal)uiGeneralTimeout;
+            return uiGeneralTimeout;
         }
         
         public decimal GetCRLTimeout()
         {
-            return (decimal)uiCRLTimeout;
+            return uiCRLTimeout;
         }
 
         public decimal GetOCSPTimeout()
         {
-            return (decimal)uiOCSPTimeout;
+            return uiOCSPTimeout;
         }
 
         public decimal GetTSPTimeout()
         {
-            return (decimal)uiTSPTimeout;
+            return uiTSPTimeout;
         }
         
         public void AssignShowTrayIcon(bool ShowTrayIcon)
@@ -507,7 +506,7 @@ namespace RalraNor
 
         public decimal GetHttpPort()
         {
-            return (decimal) uiHttpPort;
+            return uiHttpPort;
         }
 
         public bool GetEnableAuth()
@@ -1199,7 +1198,7 @@ namespace RalraNor
 
             if (!String.IsNullOrEmpty(instPath))
             {
-                res = new List<string>(from files in Directory.GetFiles(instPath + "Service\\modules", "*.dll").ToList()
+                res = new List<string>(from files in Directory.GetFiles(instPath + "Service\\modules", "*.dll")
                                        select Path.GetFileName(files));
             }
 
